@@ -1,0 +1,19 @@
+using System.Collections.Generic;
+
+namespace EFact.Validacion
+{
+    /// <summary>A comprobante of the reception answer, with the validation messages the SRI gave it.</summary>
+    public class ComprobanteRecepcion
+    {
+        public string ClaveAcceso { get; set; }
+        public List<MensajeRecepcion> Mensajes { get; set; } = new List<MensajeRecepcion>();
+    }
+
+    public class MensajeRecepcion
+    {
+        public string Identificador { get; set; }
+        public string mensaje { get; set; }
+        public string InformacionAdicional { get; set; }
+        public string Tipo { get; set; }
+    }
+}
