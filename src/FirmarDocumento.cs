@@ -120,6 +120,7 @@ namespace EFact
                         var nombre_aut = Path.Combine(folderAutorizados, nombre + ".xml");
 
                         var xDoc1 = new XmlDocument();
+                        xDoc1.LoadXml(autorizacion.Xml.OuterXml);
                         var xmlDeclaration1 = xDoc1.CreateXmlDeclaration("1.0", "UTF-8", null);
                         var ele = xDoc1.DocumentElement;
                         xDoc1.InsertBefore(xmlDeclaration1, ele);
@@ -134,6 +135,7 @@ namespace EFact
                         xDoc.LoadXml(inner);
 
                         var xDocAutorizacion = new XmlDocument();
+                        xDocAutorizacion.LoadXml(autorizacion.Xml.OuterXml);
                         var xmlDeclarationAutorizacion = xDocAutorizacion.CreateXmlDeclaration("1.0", "UTF-8", null);
                         var elementAutorizacion = xDocAutorizacion.DocumentElement;
                         xDocAutorizacion.InsertBefore(xmlDeclarationAutorizacion, elementAutorizacion);
