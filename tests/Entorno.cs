@@ -127,7 +127,7 @@ namespace EFact.Tests
         /// <summary>The PDF's text, through pdftotext.</summary>
         public static string TextoPdf(string archivo)
         {
-            using (var proceso = Process.Start(new ProcessStartInfo("pdftotext", "\"" + archivo + "\" -") { UseShellExecute = false, RedirectStandardOutput = true }))
+            using (var proceso = Process.Start(new ProcessStartInfo("pdftotext", "'" + archivo + "' -") { UseShellExecute = false, RedirectStandardOutput = true }))
             {
                 var texto = proceso.StandardOutput.ReadToEnd();
                 proceso.WaitForExit();

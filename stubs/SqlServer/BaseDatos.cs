@@ -165,7 +165,7 @@ namespace SqlServer
         private static string Traducir(string sql)
         {
             sql = Regex.Replace(sql, @"\[?dbo\]?\.", "", RegexOptions.IgnoreCase);
-            sql = Regex.Replace(sql, @"\bN'", "'");
+            sql = Regex.Replace(sql, @"(?<![\w'])N?'(?:[^']|'')*'", m => m.Value.TrimStart('N'));
             sql = Regex.Replace(sql, @"\(\s*max\s*\)", "", RegexOptions.IgnoreCase).Trim();
             var top = Regex.Match(sql, @"^SELECT\s+TOP\s*\(?\s*(\d+)\s*\)?", RegexOptions.IgnoreCase);
             return top.Success ? "SELECT" + sql.Substring(top.Length) + " LIMIT " + top.Groups[1].Value : sql;
