@@ -113,12 +113,16 @@ namespace EFact.Tests
             Assert.Equal("No se encontro el comprobante indicado", ws.mensajes);
 
             // A production document received by the test service is not authorized there.
-            var produccion = Entorno.NuevoDocumento("F", ambiente: "2");
-            Entorno.Firmar(produccion);
-            Assert.Equal(Estado.Recepcionada, Recepcion(ws, produccion));
-            Assert.Equal(Estado.NoAutorizado, Autorizacion(ws, produccion));
-            Assert.Equal("N", produccion.Campo("estado_sri"));
-            Assert.Contains("ERROR EN DIFERENCIAS", (string)produccion.Campo("mensajes"));
+            Documento produccion = null;
+            foreach (var tipo in new[] { "FP", "F" })
+            {
+                produccion = Entorno.NuevoDocumento(tipo, ambiente: "2");
+                Entorno.Firmar(produccion);
+                Assert.Equal(Estado.Recepcionada, Recepcion(ws, produccion));
+                Assert.Equal(Estado.NoAutorizado, Autorizacion(ws, produccion));
+                Assert.Equal("N", produccion.Campo("estado_sri"));
+                Assert.Contains("ERROR EN DIFERENCIAS", (string)produccion.Campo("mensajes"));
+            }
 
             // The tests' production endpoints point where nothing listens.
             Assert.Equal(Estado.ErrorSistema, Autorizacion(ws, produccion, 2));

@@ -40,6 +40,9 @@ namespace EFact.Tests
             Assert.Equal(2, ride.Tables[1].Rows.Count);
             Assert.Equal(f.Correo, ride.Tables[3].Rows.Cast<DataRow>().Single()["Correo"]);
             Assert.Null(envio.EjecutaSpDataSet("sprNoExiste", Parametros()));
+
+            // Without addresses nothing is sent, so the missing PDF is never opened.
+            envio.EnviarCorreos(f.Numero, "Factura", f.Clave, "no-existe.pdf", DateTime.Today);
         }
 
         [Fact]
