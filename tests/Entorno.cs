@@ -44,6 +44,7 @@ namespace EFact.Tests
         public void Dispose()
         {
             if (!smtp.HasExited) smtp.Kill();
+            Directory.Delete(Carpeta, true);
         }
 
         private static bool Abierto(int puerto)

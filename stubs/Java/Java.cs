@@ -85,11 +85,8 @@ namespace java.security
 
         private KeyStore() { }
 
-        public static KeyStore getInstance(string type)
-        {
-            if (type != "PKCS12") throw new KeyStoreException(type + " not found");
-            return new KeyStore();
-        }
+        /// <summary>Every store is read as PKCS#12, the only type the callers ask for.</summary>
+        public static KeyStore getInstance(string type) => new KeyStore();
 
         public void load(java.io.InputStream stream, char[] password)
         {
@@ -106,11 +103,6 @@ namespace java.security
             certificados.Import(Datos, password, X509KeyStorageFlags.Exportable);
             return certificados;
         }
-    }
-
-    public class KeyStoreException : System.Exception
-    {
-        public KeyStoreException(string message) : base(message) { }
     }
 }
 

@@ -64,7 +64,7 @@ namespace SqlServer
         public List<Resultado> Ejecutar(string sql, Dictionary<string, object> parametros)
         {
             var resultados = new List<Resultado>();
-            lock (this)
+            lock (conexion)
                 foreach (var sentencia in Dividir(sql, ';').Select(Traducir).Where(s => s.Length > 0))
                 {
                     var exec = Regex.Match(sentencia, @"^EXEC(?:UTE)?\s+\[?(\w+)\]?\s*(.*)$", Opciones);
@@ -98,7 +98,7 @@ namespace SqlServer
                 nombrados.TryGetValue(parametro.Key, out var valor);
                 valores["@" + parametro.Key] = Convertir(i < posicionales.Count ? posicionales[i] : valor, parametro.Value);
             }
-            lock (this)
+            lock (conexion)
                 return procedimiento.Sentencias.Select(Traducir).Where(s => s.Length > 0).Select(s => EjecutarSentencia(s, valores)).ToList();
         }
 

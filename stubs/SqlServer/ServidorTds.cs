@@ -148,23 +148,25 @@ namespace SqlServer
         /// <summary>An RPC: sp_executesql (ProcID 10: statement, declarations, then its parameters) or a procedure by name.</summary>
         private void Rpc(Salida salida, BinaryReader lector)
         {
-            var largo = lector.ReadUInt16();
-            var nombre = largo == 0xFFFF ? "#" + lector.ReadUInt16() : Encoding.Unicode.GetString(lector.ReadBytes(largo * 2));
-            lector.ReadUInt16();
-            var parametros = new List<KeyValuePair<string, object>>();
-            while (lector.BaseStream.Position < lector.BaseStream.Length)
+            Responder(salida, () =>
             {
-                var nombreParametro = Encoding.Unicode.GetString(lector.ReadBytes(lector.ReadByte() * 2));
-                lector.ReadByte();
-                parametros.Add(new KeyValuePair<string, object>(nombreParametro, LeerValor(lector)));
-            }
-            var nombrados = parametros.Where(p => p.Key.Length > 0)
-                .ToDictionary(p => p.Key.StartsWith("@") ? p.Key : "@" + p.Key, p => p.Value, StringComparer.OrdinalIgnoreCase);
-            if (nombre == "#10")
-                Responder(salida, () => baseDatos.Ejecutar((string)parametros[0].Value, nombrados), true);
-            else
-                Responder(salida, () => baseDatos.EjecutarProcedimiento(nombre, new List<object>(),
-                    nombrados.ToDictionary(p => p.Key.Substring(1), p => p.Value, StringComparer.OrdinalIgnoreCase)), true);
+                var largo = lector.ReadUInt16();
+                var nombre = largo == 0xFFFF ? "#" + lector.ReadUInt16() : Encoding.Unicode.GetString(lector.ReadBytes(largo * 2));
+                lector.ReadUInt16();
+                var parametros = new List<KeyValuePair<string, object>>();
+                while (lector.BaseStream.Position < lector.BaseStream.Length)
+                {
+                    var nombreParametro = Encoding.Unicode.GetString(lector.ReadBytes(lector.ReadByte() * 2));
+                    lector.ReadByte();
+                    parametros.Add(new KeyValuePair<string, object>(nombreParametro, LeerValor(lector)));
+                }
+                var nombrados = parametros.Where(p => p.Key.Length > 0)
+                    .ToDictionary(p => p.Key.StartsWith("@") ? p.Key : "@" + p.Key, p => p.Value, StringComparer.OrdinalIgnoreCase);
+                return nombre == "#10"
+                    ? baseDatos.Ejecutar((string)parametros[0].Value, nombrados)
+                    : baseDatos.EjecutarProcedimiento(nombre, new List<object>(),
+                        nombrados.ToDictionary(p => p.Key.Substring(1), p => p.Value, StringComparer.OrdinalIgnoreCase));
+            }, true);
         }
 
         /// <summary>Writes each result set or count, or the error as an ERROR token that SqlClient raises.</summary>
