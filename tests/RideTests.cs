@@ -38,6 +38,7 @@ namespace EFact.Tests
             Assert.Equal(5, ride.Tables.Count);
             Assert.Equal(f.Cliente, ride.Tables[0].Rows.Cast<DataRow>().Single()["razonSocialComprador"]);
             Assert.Equal(2, ride.Tables[1].Rows.Count);
+            Assert.Equal(12.0, Convert.ToDouble(ride.Tables[2].Rows.Cast<DataRow>().Single()["valor"]));
             Assert.Equal(f.Correo, ride.Tables[3].Rows.Cast<DataRow>().Single()["Correo"]);
             Assert.Null(envio.EjecutaSpDataSet("sprNoExiste", Parametros()));
 

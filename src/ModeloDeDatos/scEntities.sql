@@ -250,7 +250,7 @@ BEGIN
     SELECT l.codigo AS codPrincipal, l.descripcion, l.cantidad, l.precio_unitario AS precioUnitario, l.descuento, l.total AS precioTotal
     FROM SOL_DOCE_DETALLE l JOIN SOL_DOCE_DOCUMENTOS d ON d.id = l.documento_id
     WHERE d.tipo = 'F' AND d.cia = @CIA AND d.sucursal = @SUC AND d.numero = @NumeroFactura ORDER BY l.linea;
-    SELECT l.porcentaje AS tarifa, SUM(l.total) AS baseImponible, SUM(l.total * l.porcentaje / 100) AS valor
+    SELECT l.porcentaje AS tarifa, SUM(l.total) AS baseImponible, SUM(l.total * l.porcentaje / 100.0) AS valor
     FROM SOL_DOCE_DETALLE l JOIN SOL_DOCE_DOCUMENTOS d ON d.id = l.documento_id
     WHERE d.tipo = 'F' AND d.cia = @CIA AND d.sucursal = @SUC AND d.numero = @NumeroFactura GROUP BY l.porcentaje;
     SELECT d.correo AS Correo, d.direccion AS Direccion FROM SOL_DOCE_DOCUMENTOS d
@@ -270,7 +270,7 @@ BEGIN
     SELECT l.codigo AS codPrincipal, l.descripcion, l.cantidad, l.precio_unitario AS precioUnitario, l.descuento, l.total AS precioTotal
     FROM SOL_DOCE_DETALLE l JOIN SOL_DOCE_DOCUMENTOS d ON d.id = l.documento_id
     WHERE d.tipo = 'N' AND d.cia = @CIA AND d.sucursal = @SUC AND d.numero = @NumeroFactura ORDER BY l.linea;
-    SELECT l.porcentaje AS tarifa, SUM(l.total) AS baseImponible, SUM(l.total * l.porcentaje / 100) AS valor
+    SELECT l.porcentaje AS tarifa, SUM(l.total) AS baseImponible, SUM(l.total * l.porcentaje / 100.0) AS valor
     FROM SOL_DOCE_DETALLE l JOIN SOL_DOCE_DOCUMENTOS d ON d.id = l.documento_id
     WHERE d.tipo = 'N' AND d.cia = @CIA AND d.sucursal = @SUC AND d.numero = @NumeroFactura GROUP BY l.porcentaje;
     SELECT d.correo AS Correo, d.direccion AS Direccion FROM SOL_DOCE_DOCUMENTOS d
