@@ -23,19 +23,18 @@ namespace es.mityc.firmaJava.libreria.xades
         private XAdESSchemas(string uri) { Uri = uri; }
     }
 
+    /// <summary>What to sign. The signature made is always XAdES-BES, enveloped, saved as UTF-8: the
+    /// only form the project asks for, so those three settings are taken as given.</summary>
     public class DataToSign
     {
-        internal EnumFormatoFirma Formato;
         internal XAdESSchemas Esquema = XAdESSchemas.XAdES_132;
-        internal string Codificacion = "UTF-8";
-        internal bool Envuelta;
         internal readonly List<ObjectToSign> Objetos = new List<ObjectToSign>();
         internal org.w3c.dom.Document Documento;
 
-        public void setXadesFormat(EnumFormatoFirma format) { Formato = format; }
+        public void setXadesFormat(EnumFormatoFirma format) { }
         public void setEsquema(XAdESSchemas schema) { Esquema = schema; }
-        public void setXMLEncoding(string encoding) { Codificacion = encoding; }
-        public void setEnveloped(bool enveloped) { Envuelta = enveloped; }
+        public void setXMLEncoding(string encoding) { }
+        public void setEnveloped(bool enveloped) { }
         public void addObject(ObjectToSign objectToSign) { Objetos.Add(objectToSign); }
         public void setDocument(org.w3c.dom.Document document) { Documento = document; }
     }
@@ -46,7 +45,7 @@ namespace es.mityc.firmaJava.libreria.xades
 
         /// <summary>
         /// Signs the document's objects in place with the signature enveloped as the last child of
-        /// the root (the only form the project asks for) and returns { the signed Document }.
+        /// the root and returns { the signed Document }.
         /// </summary>
         public object[] signFile(java.security.cert.X509Certificate certificate, DataToSign dataToSign,
             java.security.PrivateKey privateKey, java.security.Provider provider)
