@@ -58,13 +58,15 @@ namespace SqlServer
                     while ((mensaje = Leer(red, out var tipo)) != null)
                     {
                         var salida = new Salida();
+                        // Batches, RPCs and transaction requests start with an ALL_HEADERS block.
+                        var cuerpo = tipo == 0x01 || tipo == 0x03 || tipo == 0x0E ? BitConverter.ToInt32(mensaje, 0) : 0;
                         switch (tipo)
                         {
                             case 0x12: salida.Bytes(0x00, 0, 11, 0, 6, 0x01, 0, 17, 0, 1, 0xFF, 10, 50, 0x06, 0x40, 0, 0, 0x02); break;
                             case 0x10: Login(salida); break;
-                            case 0x01: Responder(salida, () => baseDatos.Ejecutar(Encoding.Unicode.GetString(mensaje, Encabezados(mensaje), mensaje.Length - Encabezados(mensaje)), new Dictionary<string, object>()), false); break;
-                            case 0x03: Rpc(salida, new BinaryReader(new MemoryStream(mensaje, Encabezados(mensaje), mensaje.Length - Encabezados(mensaje)))); break;
-                            case 0x0E: Transaccion(salida, BitConverter.ToUInt16(mensaje, Encabezados(mensaje))); break;
+                            case 0x01: Responder(salida, () => baseDatos.Ejecutar(Encoding.Unicode.GetString(mensaje, cuerpo, mensaje.Length - cuerpo), new Dictionary<string, object>()), false); break;
+                            case 0x03: Rpc(salida, new BinaryReader(new MemoryStream(mensaje, cuerpo, mensaje.Length - cuerpo))); break;
+                            case 0x0E: Transaccion(salida, BitConverter.ToUInt16(mensaje, cuerpo)); break;
                             default: salida.Done(0xFD, 0x20, 0, 0); break;
                         }
                         Enviar(red, salida.ToArray());
@@ -120,9 +122,6 @@ namespace SqlServer
                 if (ultimo) break;
             }
         }
-
-        /// <summary>The length of the ALL_HEADERS block that starts batches, RPCs and transaction requests.</summary>
-        private static int Encabezados(byte[] mensaje) => BitConverter.ToInt32(mensaje, 0);
 
         private static void Login(Salida salida)
         {
