@@ -19,6 +19,8 @@ namespace EFact.Tests
             this.entorno = entorno;
         }
 
+        public static TheoryData<string> Tipos => new TheoryData<string> { "F", "FP", "N", "NP", "R" };
+
         private static Estado Recepcion(EnviarWS ws, Documento d, int ambiente = 1)
         {
             switch (d.Tipo)
@@ -44,11 +46,7 @@ namespace EFact.Tests
         }
 
         [Theory]
-        [InlineData("F")]
-        [InlineData("FP")]
-        [InlineData("N")]
-        [InlineData("NP")]
-        [InlineData("R")]
+        [MemberData(nameof(Tipos))]
         public void Recepcion_y_autorizacion_registran_cada_estado_y_envian_el_ride(string tipo)
         {
             var d = Entorno.NuevoDocumento(tipo, documento: "120025", codigo: "19");
@@ -89,11 +87,7 @@ namespace EFact.Tests
         }
 
         [Theory]
-        [InlineData("F")]
-        [InlineData("FP")]
-        [InlineData("N")]
-        [InlineData("NP")]
-        [InlineData("R")]
+        [MemberData(nameof(Tipos))]
         public void Recepcion_sin_archivo_firmado_registra_el_error(string tipo)
         {
             var d = Entorno.NuevoDocumento(tipo);
