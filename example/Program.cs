@@ -5,6 +5,8 @@ using System;
 using System.Configuration;
 using System.Data.SqlClient;
 using System.IO;
+using System.Net;
+using System.Security.Cryptography.X509Certificates;
 using EFact.EnvioWS;
 using EFact.FirmaXml;
 
@@ -14,6 +16,9 @@ internal static class Program
     {
         const string numero = "001-001-000000123";
         var clave = DateTime.Today.ToString("ddMMyyyy") + "01" + "1790012345001" + "1" + "001001" + "000000123" + "12345678" + "1" + "7";
+        // The mail goes through STARTTLS to the local aiosmtpd, whose certificate is the example's own.
+        var servidor = new X509Certificate2(args[0], args[1]);
+        ServicePointManager.ServerCertificateValidationCallback = (o, certificado, cadena, errores) => certificado.GetCertHashString() == servidor.GetCertHashString();
         Sql("INSERT INTO SOL_SEGURI_EMPSUC (cia, suc, razon_social, ruc, direccion) VALUES ('POR', 1, @p0, '1790012345001', @p1)",
             "Aseguradora del Pichincha S.A.", "Av. Amazonas N34 y Naciones Unidas, Quito");
         Sql("INSERT INTO SOL_SEGURI_CONFIG_CORREO VALUES (1, 'F', 52025, '127.0.0.1', @p0, @p1)", "facturacion@empresa.ec", "secreto");

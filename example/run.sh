@@ -1,6 +1,7 @@
 #!/usr/bin/env bash
-# Builds the example, starts the stand-ins it needs (SQL Server and SRI from stubs/, aiosmtpd) in a
-# fresh folder, runs one factura through signing, reception and authorization, then stops them.
+# Builds the example, starts the stand-ins it needs (SQL Server and SRI from stubs/, aiosmtpd with
+# STARTTLS over the example's certificate) in a fresh folder, runs one factura through signing,
+# reception and authorization, then stops them.
 set -euo pipefail
 here=$(cd "$(dirname "$0")" && pwd)
 dotnet build -nologo -v q "$here/Example.csproj" >/dev/null
@@ -13,7 +14,7 @@ openssl pkcs12 -export -certpbe PBE-SHA1-3DES -keypbe PBE-SHA1-3DES -macalg sha1
   -out certificado.p12 -passout pass:clave-ejemplo
 mono "$bin/SqlServer.exe" 52433 efact.db "$bin/ModeloDeDatos/scEntities.sql" &
 mono "$bin/Sri.exe" 52480 &
-/usr/bin/python3 -m aiosmtpd -n -l 127.0.0.1:52025 -c aiosmtpd.handlers.Mailbox correo &
+/usr/bin/python3 "$here/../tests/smtp.py" 52025 cert.pem clave.pem facturacion@empresa.ec secreto correo &
 for port in 52433 52480 52025; do
   for _ in $(seq 100); do (exec 3<>/dev/tcp/127.0.0.1/$port) 2>/dev/null && break; sleep 0.1; done
 done

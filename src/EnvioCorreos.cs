@@ -36,7 +36,7 @@ namespace EFact
                              "Initial Catalog=" + Context.Database.Connection.Database + ";" +
                              "Persist Security Info=True;User ID=<db_user>;Password=<db_password>";
 
-            var configEmail = Context.SOL_SEGURI_CONFIG_CORREO.First(c => c.seguri_suc == sucursal && c.seguri_doc == tipoDoc);
+            var configEmail = Context.SOL_SEGURI_CONFIG_CORREO.FirstOrDefault(c => c.seguri_suc == sucursal && c.seguri_doc == tipoDoc);
             if (configEmail == null) return;
             if (configEmail.seguri_port.HasValue)
                 Puerto = configEmail.seguri_port.Value;
@@ -59,7 +59,7 @@ namespace EFact
             strHtml = strHtml.Replace("[NoDocumento]", numDocumento);
             strHtml = strHtml.Replace("[ClaveAcceso]", claveAcceso);
 
-            var mailMessage = new MailMessage
+            using var mailMessage = new MailMessage
             {
                 Body = strHtml,
                 IsBodyHtml = true,
@@ -72,8 +72,8 @@ namespace EFact
             var attachment = new Attachment(pdf);
             mailMessage.Attachments.Add(attachment);
 
-            var fs = new FileStream(RutaFirmados + @"\" + claveAcceso + ".xml", FileMode.Open, FileAccess.Read);
-            var br = new BinaryReader(fs);
+            using var fs = new FileStream(RutaFirmados + @"\" + claveAcceso + ".xml", FileMode.Open, FileAccess.Read);
+            using var br = new BinaryReader(fs);
             var bytes = br.ReadBytes((Int32)fs.Length);
             var stream = new MemoryStream(bytes);
             attachment = new Attachment(stream, claveAcceso + ".xml");
@@ -100,11 +100,11 @@ namespace EFact
 
             mailMessage.CC.Add(new MailAddress(Usuario));
 
-            var smtpClient = new SmtpClient
+            using var smtpClient = new SmtpClient
             {
                 Port = Puerto,
                 Host = Host,
-                EnableSsl = false,
+                EnableSsl = true,
                 UseDefaultCredentials = false,
                 Credentials = new NetworkCredential(Usuario, Password)
             };

@@ -4,7 +4,9 @@ using System.Data.SqlClient;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography.X509Certificates;
 using System.Security.Cryptography.Xml;
 using System.Threading;
 using System.Xml;
@@ -14,7 +16,7 @@ namespace EFact.Tests
 {
     /// <summary>
     /// The stand-ins the jobs run against (SQL Server on 51433, SRI on 51480 with production left
-    /// unreachable, aiosmtpd on 51025), a working folder, a test certificate and the shared rows.
+    /// unreachable, aiosmtpd with STARTTLS and a login on 51025), a working folder, a test certificate and the shared rows.
     /// </summary>
     public sealed class Entorno : IDisposable
     {
@@ -32,8 +34,11 @@ namespace EFact.Tests
             Correr("openssl", "pkcs12 -export -certpbe PBE-SHA1-3DES -keypbe PBE-SHA1-3DES -macalg sha1 -in cert.pem -inkey clave.pem -out certificado.p12 -passout pass:" + Clave);
             new SqlServer.ServidorTds(51433, "efact.db", Path.Combine(binarios, "ModeloDeDatos", "scEntities.sql")).Iniciar();
             new Sri.ServidorSri(51480).Iniciar();
-            smtp = Process.Start(new ProcessStartInfo("/usr/bin/python3", "-m aiosmtpd -n -l 127.0.0.1:51025 -c aiosmtpd.handlers.Mailbox correo") { UseShellExecute = false });
+            smtp = Process.Start(new ProcessStartInfo("/usr/bin/python3", "'" + Path.Combine(binarios, "smtp.py") + "' 51025 cert.pem clave.pem facturacion@empresa.ec secreto correo") { UseShellExecute = false });
             for (var i = 0; i < 100 && !Abierto(51025); i++) Thread.Sleep(100);
+            // aiosmtpd asks for STARTTLS with the test certificate, which only these tests trust, then the login.
+            var servidor = new X509Certificate2("cert.pem");
+            ServicePointManager.ServerCertificateValidationCallback = (o, certificado, cadena, errores) => certificado.GetCertHashString() == servidor.GetCertHashString();
             Sql("INSERT INTO SOL_SEGURI_EMPSUC (cia, suc, razon_social, ruc, direccion) VALUES ('POR', 1, @p0, '1790012345001', 'Av. Amazonas N34')", "Aseguradora del Pichincha S.A.");
             foreach (var tipo in new[] { "F", "N", "R" })
                 Sql("INSERT INTO SOL_SEGURI_CONFIG_CORREO VALUES (1, @p0, 51025, '127.0.0.1', 'facturacion@empresa.ec', 'secreto')", tipo);

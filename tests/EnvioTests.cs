@@ -77,6 +77,7 @@ namespace EFact.Tests
             if (tipo == "R") Assert.Contains("DIVIDENDOS", ride);
 
             var correo = Assert.Single(entorno.Correos("cliente" + d.Id + "@correo.ec"));
+            using (new FileStream(@"C:\SRI\Firmados\\" + d.Clave + ".xml", FileMode.Open, FileAccess.ReadWrite, FileShare.None)) { }
             Assert.Contains("copia" + d.Id + "@correo.ec", correo);
             Assert.Contains("Cc: facturacion@empresa.ec", correo);
             Assert.Contains(d.Clave + ".pdf", correo);

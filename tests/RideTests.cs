@@ -26,7 +26,7 @@ namespace EFact.Tests
             Assert.Equal(51025, envio.Puerto);
             Assert.Equal("facturacion@empresa.ec", envio.Usuario);
             Assert.Equal("secreto", envio.Password);
-            Assert.Throws<InvalidOperationException>(() => new EnvioCorreos("F", 7));
+            Assert.Null(new EnvioCorreos("F", 7).Host);
 
             var d = Entorno.NuevoDocumento("FP");
             var polizas = envio.EjecutaTexto("SELECT ramo,poliza, anexo, sucursal FROM SOL_SEGURO_POLIZAS WHERE numero_documento_comercial = '" + d.Numero + "'");
