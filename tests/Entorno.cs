@@ -106,13 +106,13 @@ namespace EFact.Tests
             return d;
         }
 
-        /// <summary>Job 1 as a front end runs it: the generated file is signed into RutaFirmados\POR.</summary>
+        /// <summary>Job 1 as a front end runs it: the generated file of company folder 01 is signed into RutaFirmados\01.</summary>
         public static string Firmar(Documento d)
         {
             Directory.CreateDirectory(ConfigurationManager.AppSettings["RutaGenerados"]);
-            File.WriteAllText(ConfigurationManager.AppSettings["RutaGenerados"] + "POR\\" + d.Clave + ".xml", d.Xml);
-            new FirmaXml.FirmarXml().InsertarFirma(d.Clave + ".xml", "POR");
-            return ConfigurationManager.AppSettings["RutaFirmados"] + "POR\\" + d.Clave + ".xml";
+            File.WriteAllText(ConfigurationManager.AppSettings["RutaGenerados"] + "01\\" + d.Clave + ".xml", d.Xml);
+            new FirmaXml.FirmarXml().InsertarFirma(d.Clave + ".xml", "01");
+            return ConfigurationManager.AppSettings["RutaFirmados"] + "01\\" + d.Clave + ".xml";
         }
 
         public static bool FirmaValida(XmlDocument documento)

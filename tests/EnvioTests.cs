@@ -25,11 +25,11 @@ namespace EFact.Tests
         {
             switch (d.Tipo)
             {
-                case "F": return ws.RecepcionComprobantesFactura("POR", 1, d.Numero, d.Clave, ambiente);
-                case "FP": return ws.RecepcionComprobantesFacturaPolizas("POR", 1, d.Numero, d.Clave, ambiente);
-                case "N": return ws.RecepcionComprobantesNotaCredito("POR", 1, d.Numero, d.Clave, ambiente);
-                case "NP": return ws.RecepcionComprobantesNotaCreditoPoliza("POR", 1, d.Numero, d.Clave, ambiente);
-                default: return ws.RecepcionComprobantesRetencion(d.Id, d.Numero, d.Clave, "POR", ambiente);
+                case "F": return ws.RecepcionComprobantesFactura("01", 1, d.Numero, d.Clave, ambiente);
+                case "FP": return ws.RecepcionComprobantesFacturaPolizas("01", 1, d.Numero, d.Clave, ambiente);
+                case "N": return ws.RecepcionComprobantesNotaCredito("01", 1, d.Numero, d.Clave, ambiente);
+                case "NP": return ws.RecepcionComprobantesNotaCreditoPoliza("01", 1, d.Numero, d.Clave, ambiente);
+                default: return ws.RecepcionComprobantesRetencion(d.Id, d.Numero, d.Clave, "01", ambiente);
             }
         }
 

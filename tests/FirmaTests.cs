@@ -18,7 +18,7 @@ namespace EFact.Tests
             var documento = Entorno.Cargar(firmado);
             Assert.True(Entorno.FirmaValida(documento));
             Assert.NotNull(documento.GetElementsByTagName("SignedProperties", "http://uri.etsi.org/01903/v1.3.2#")[0]);
-            Assert.False(File.Exists(ConfigurationManager.AppSettings["RutaGenerados"] + "POR\\" + d.Clave + ".xml"));
+            Assert.False(File.Exists(ConfigurationManager.AppSettings["RutaGenerados"] + "01\\" + d.Clave + ".xml"));
         }
 
         [Fact]
@@ -48,7 +48,7 @@ namespace EFact.Tests
             try
             {
                 Assert.ThrowsAny<Exception>(() => Entorno.Firmar(otro));
-                Assert.False(File.Exists(ConfigurationManager.AppSettings["RutaFirmados"] + "POR\\" + otro.Clave + ".xml"));
+                Assert.False(File.Exists(ConfigurationManager.AppSettings["RutaFirmados"] + "01\\" + otro.Clave + ".xml"));
             }
             finally
             {

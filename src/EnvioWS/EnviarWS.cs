@@ -77,7 +77,7 @@ namespace EFact.EnvioWS
                     // against the literal "DEVUELTA", so other states such as "RECIBIDA" return
                     // Recepcionada.
                     sMensajesRecep = sMensajesRecep.Replace('\'', ' ');
-                    _context.sprActualizaNoAutorizadoFacturaSri(empresa, suc, ciFactura, "N", sMensajesRecep);
+                    _context.sprActualizaNoAutorizadoFacturaSri("POR", suc, ciFactura, "N", sMensajesRecep);
                     mensajes = sMensajesRecep;
                     return Enumeradores.EstadosFactElect.Agregada;
                 }
