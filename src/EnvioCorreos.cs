@@ -125,7 +125,7 @@ namespace EFact
             var dt = EjecutaTexto(sql);
 
             var claveDestino = "";
-            if (dt.Rows.Count <= 0) return claveDestino;
+            if (dt == null || dt.Rows.Count <= 0) return claveDestino;
             var dr = dt.Rows[0];
             var ramo = Convert.ToInt32(dr["ramo"].ToString());
             var poliza = Convert.ToInt32(dr["poliza"].ToString());
@@ -149,9 +149,9 @@ namespace EFact
                 new Parametro {Nombre = "@SUC", Valor = Sucursal.ToString()}
             };
 
-            var dtEmpSuc = EjecutaSpDataSet("SEGURI_EMPSUC_T", parametros).Tables[0];
+            var dtEmpSuc = EjecutaSpDataSet("SEGURI_EMPSUC_T", parametros)?.Tables[0];
             
-            if (ps == null) return claveDestino;
+            if (ps == null || dtEmpSuc == null) return claveDestino;
 
             ps.Tables[0].TableName = "FACTURA";
             ps.Tables[1].TableName = "LETRAS_CUOTAS";
@@ -246,6 +246,7 @@ namespace EFact
             };
 
             var ps = EjecutaSpDataSet("sprRideXml_Retencion", parametros);
+            if (ps == null) return "";
             ps.Tables[0].TableName = "SOL_CON_FACT_RIDE_RETENCION_CABECERA";
             ps.Tables[1].TableName = "SOL_CON_FACT_RIDE_RETENCION_DETALLE";
             ps.Tables[2].TableName = "SOL_CON_FACT_RIDE_ADICIONAL";
@@ -448,7 +449,7 @@ namespace EFact
             var dt = EjecutaTexto(sql);
 
             var claveDestino = "";
-            if (dt.Rows.Count <= 0) return claveDestino;
+            if (dt == null || dt.Rows.Count <= 0) return claveDestino;
             var dr = dt.Rows[0];
             var ramo = Convert.ToInt32(dr["ramo"].ToString());
             var poliza = Convert.ToInt32(dr["poliza"].ToString());
@@ -471,7 +472,8 @@ namespace EFact
                 new Parametro {Nombre = "@SUC", Valor = Sucursal.ToString()}
             };
 
-            var dtEmpSuc = EjecutaSpDataSet("SEGURI_EMPSUC_T", parametros).Tables[0];
+            var dtEmpSuc = EjecutaSpDataSet("SEGURI_EMPSUC_T", parametros)?.Tables[0];
+            if (ps == null || dtEmpSuc == null) return claveDestino;
 
             ps.Tables[0].TableName = "FACTURA";
             ps.Tables[1].TableName = "LETRAS_CUOTAS";

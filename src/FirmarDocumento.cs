@@ -105,9 +105,9 @@ namespace EFact
                             (current, mensaje) => current + mensaje.mensajes + " " + mensaje.InformacionAdicional);
 
                         var fileName = Path.Combine(folderNoAutorizados, nombre + ".xml");
-                        // File.Copy without overwrite throws IOException if a rejected file with
-                        // the same name is already in folderNoAutorizados.
-                        File.Copy(nombreFullXML, fileName);
+                        // A rejected file with the same name already in folderNoAutorizados is
+                        // overwritten.
+                        File.Copy(nombreFullXML, fileName, true);
 
                         var rechazado = new Respuesta
                         {
@@ -214,8 +214,10 @@ namespace EFact
                 var folderBase = electronicDocumentTempBasePath;
                 var firmado = Path.Combine(folderBase, name + ".xml");
                 // The boolean argument is passed through to the library's save routine. The stream
-                // is opened here and not closed in this method.
-                UtilidadTratarNodo.saveDocumentToOutputStream((Document)signedDoc[0], new FileOutputStream(firmado), true);
+                // is closed before the file is copied.
+                var salida = new FileOutputStream(firmado);
+                UtilidadTratarNodo.saveDocumentToOutputStream((Document)signedDoc[0], salida, true);
+                salida.close();
 
                 var archivoFirmado = Path.Combine(rutaFirmados, name + ".xml");
                 // The existing signed copy is removed first, and the copy below also overwrites,
@@ -239,7 +241,9 @@ namespace EFact
             // The configured path must point to a PKCS#12 file, and its password is used both to
             // open the store and to reach the key.
             var ks = KeyStore.getInstance("PKCS12");
-            ks.load(new BufferedInputStream(new FileInputStream(path)), password.ToCharArray());
+            var entrada = new BufferedInputStream(new FileInputStream(path));
+            ks.load(entrada, password.ToCharArray());
+            entrada.close();
             IPKStoreManager storeManager = new KSStore(ks, new PassStoreKS(password));
             List certificates = storeManager.getSignCertificates();
             // Always takes the first signing certificate; an empty store throws here instead of

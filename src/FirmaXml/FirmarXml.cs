@@ -62,6 +62,7 @@ namespace EFact.FirmaXml
                 java.io.OutputStream fs = new java.io.FileOutputStream(RutaTemporal + nombreXml);
 
                 es.mityc.firmaJava.libreria.utilidades.UtilidadTratarNodo.saveDocumentToOutputStream(output, fs, true);
+                fs.close();
 
                 #endregion
 
@@ -83,7 +84,9 @@ namespace EFact.FirmaXml
         private java.security.cert.X509Certificate LoadCertificate(string path, string password, out java.security.PrivateKey privateKey, out java.security.Provider provider)
         {
             java.security.KeyStore ks = java.security.KeyStore.getInstance("PKCS12");
-            ks.load(new java.io.BufferedInputStream(new java.io.FileInputStream(path)), password.ToCharArray());
+            var entrada = new java.io.BufferedInputStream(new java.io.FileInputStream(path));
+            ks.load(entrada, password.ToCharArray());
+            entrada.close();
             es.mityc.javasign.pkstore.IPKStoreManager storeManager = new es.mityc.javasign.pkstore.keystore.KSStore(ks, new PassStoreKS(password));
             var certs = storeManager.getSignCertificates();
 

@@ -16,6 +16,8 @@ namespace java.io
     public abstract class InputStream
     {
         internal Stream Flujo;
+
+        public void close() => Flujo.Dispose();
     }
 
     public class FileInputStream : InputStream
@@ -36,6 +38,8 @@ namespace java.io
     public abstract class OutputStream
     {
         internal Stream Flujo;
+
+        public void close() => Flujo.Dispose();
     }
 
     /// <summary>As in Java, writes go straight to the file: nothing waits in a buffer for a close.</summary>
