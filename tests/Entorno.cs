@@ -16,7 +16,8 @@ namespace EFact.Tests
 {
     /// <summary>
     /// The stand-ins the jobs run against (SQL Server on 51433, SRI on 51480 with production left
-    /// unreachable, aiosmtpd with STARTTLS and a login on 51025), a working folder, a test certificate and the shared rows.
+    /// unreachable, aiosmtpd with STARTTLS and a login on 51025), a working folder, a test
+    /// certificate and the shared rows.
     /// </summary>
     public sealed class Entorno : IDisposable
     {
