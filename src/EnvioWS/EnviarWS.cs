@@ -541,7 +541,7 @@ namespace EFact.EnvioWS
                         (current, mensaje) => current + (mensaje.Tipo + ": " + mensaje.mensajes + ", " +
                                                          mensaje.InformacionAdicional + "\n"));
                     sMensajes = sMensajes.Replace('\'', ' ');
-                    _context.sprActualizaNoAutorizadoNotaCreditoPolizaSri("POR", (int?)suc, ciFactura, "N", sMensajes);
+                    _context.sprActualizaNoAutorizadoNotaCreditoPolizaSri("POR", suc, ciFactura, "N", sMensajes);
                     mensajes = sMensajes;
                     return Enumeradores.EstadosFactElect.NoAutorizado;
                 }

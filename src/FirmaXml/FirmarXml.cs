@@ -108,7 +108,7 @@ namespace EFact.FirmaXml
             java.io.InputStream is1 = new java.io.ByteArrayInputStream(array);
 
             ks.load(is1, password.ToCharArray());
-            es.mityc.javasign.pkstore.IPKStoreManager storeManager = new es.mityc.javasign.pkstore.keystore.KSStore(ks, (es.mityc.javasign.pkstore.IPassStoreKS)new PassStoreKS(password));
+            es.mityc.javasign.pkstore.IPKStoreManager storeManager = new es.mityc.javasign.pkstore.keystore.KSStore(ks, new PassStoreKS(password));
 
             var certs = storeManager.getSignCertificates();
 
