@@ -242,7 +242,7 @@ namespace EFact
                 new Parametro {Nombre = "@CIA", Valor = Empresa},
                 new Parametro {Nombre = "@SUC", Valor = Sucursal.ToString()},
                 new Parametro {Nombre = "@numeroretencion", Valor = numeroFactura},
-                new Parametro {Nombre = "@CONSECUTIVO", Valor = 1.ToString()}
+                new Parametro {Nombre = "@CONSECUTIVO", Valor = "1"}
             };
 
             var ps = EjecutaSpDataSet("sprRideXml_Retencion", parametros);
@@ -374,17 +374,16 @@ namespace EFact
                 Correos = ps.Tables[3].Rows[0]["Correo"].ToString();
             
             var cr = new rptFacturaOtros(ps) {DataSource = ps};
-            var crCabecera = cr;
 
             var crDetalle = new rptDetalleFac {DataSource = ps};
             var crAdicional = new rptAdicionalFac {DataSource = ps};
          
-            crCabecera.lblFactura.Text = "FACTURA";
+            cr.lblFactura.Text = "FACTURA";
 
-            crCabecera.xrDetail.ReportSource = crDetalle;
-            crCabecera.xrAdicional.ReportSource = crAdicional;
+            cr.xrDetail.ReportSource = crDetalle;
+            cr.xrAdicional.ReportSource = crAdicional;
 
-            crCabecera.CreateDocument();
+            cr.CreateDocument();
 
             claveDestino = RutaFirmados + @"\" + claveAcceso + ".pdf";
             if (File.Exists(claveDestino)) File.Delete(claveDestino);
@@ -420,14 +419,13 @@ namespace EFact
                 Correos = ps.Tables[3].Rows[0]["Correo"].ToString();
 
             var cr = new rptNotaCreditoOtros() {DataSource = ps};
-            var crCabecera = cr;
 
             
             var crAdicional = new rptAdicionalFac {DataSource = ps};
             
-            crCabecera.xrAdicional.ReportSource = crAdicional;
+            cr.xrAdicional.ReportSource = crAdicional;
 
-            crCabecera.CreateDocument();
+            cr.CreateDocument();
             claveDestino = RutaFirmados + @"\" + claveAcceso + ".pdf";
             if (File.Exists(claveDestino)) File.Delete(claveDestino);
 

@@ -34,9 +34,6 @@ namespace EFact
                 if (!Directory.Exists(electronicDocumentTempBasePath))
                     Directory.CreateDirectory(electronicDocumentTempBasePath);
 
-                var nameCertificate = System.Configuration.ConfigurationManager.AppSettings["COLON"];
-                var passCertificate = System.Configuration.ConfigurationManager.AppSettings["ClaveCOLON"];
-
                 //Obtengo nombre archivo sin extension
                 var nombre = Path.GetFileNameWithoutExtension(nombreXml);
                 var nombreFullXML = Path.Combine(folderFirmados, nombre + ".xml");
@@ -211,8 +208,7 @@ namespace EFact
                 var signedDoc = firma.signFile(cert, dataToSign, privateKey, provider);
 
                 // Se guarda el fichero.
-                var folderBase = electronicDocumentTempBasePath;
-                var firmado = Path.Combine(folderBase, name + ".xml");
+                var firmado = Path.Combine(electronicDocumentTempBasePath, name + ".xml");
                 // The boolean argument is passed through to the library's save routine. The stream
                 // is closed before the file is copied.
                 var salida = new FileOutputStream(firmado);
