@@ -99,7 +99,7 @@ namespace EFact
                         // additional information, starting from an empty seed. For example, two
                         // messages give "m1 i1m2 i2".
                         var mensajeError = autorizacion.Comprobantes[0].Mensajes.Aggregate("",
-                            (current, mensaje) => current + mensaje.mensajes + " " + mensaje.InformacionAdicional);
+                            (current, mensaje) => current + mensaje.mensaje + " " + mensaje.InformacionAdicional);
 
                         var fileName = Path.Combine(folderNoAutorizados, nombre + ".xml");
                         // A rejected file with the same name already in folderNoAutorizados is

@@ -68,7 +68,7 @@ namespace EFact
                     Mensajes = a.SelectNodes("mensajes/mensaje").Cast<XmlNode>().Select(m => new MensajeAutorizacion
                     {
                         Identificador = m.SelectSingleNode("identificador")?.InnerText,
-                        mensajes = m.SelectSingleNode("mensaje")?.InnerText,
+                        mensaje = m.SelectSingleNode("mensaje")?.InnerText,
                         InformacionAdicional = m.SelectSingleNode("informacionAdicional")?.InnerText ?? "",
                         Tipo = m.SelectSingleNode("tipo")?.InnerText
                     }).ToList()

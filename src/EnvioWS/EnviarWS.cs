@@ -305,10 +305,10 @@ namespace EFact.EnvioWS
                 }
                 if (respuestautorizacion.Comprobantes[0].Estado == "NO AUTORIZADO")
                 {
-                    // This reads "mensajes" (plural), while the reception path reads "mensaje".
-                    // Each entry ends with "\n", so every message is on its own line.
+                    // Each message reads "Tipo: mensaje, InformacionAdicional" and ends with "\n",
+                    // so every message is on its own line.
                     var sMensajes = respuestautorizacion.Comprobantes[0].Mensajes.Aggregate("",
-                        (current, mensaje) => current + (mensaje.Tipo + ": " + mensaje.mensajes + ", " +
+                        (current, mensaje) => current + (mensaje.Tipo + ": " + mensaje.mensaje + ", " +
                                                          mensaje.InformacionAdicional + "\n"));
                     sMensajes = sMensajes.Replace('\'', ' ');
                     _context.sprActualizaNoAutorizadoFacturaSri("POR", (int?)suc, ciFactura, "N", sMensajes);
@@ -403,7 +403,7 @@ namespace EFact.EnvioWS
                 if (respuestautorizacion.Comprobantes[0].Estado == "NO AUTORIZADO")
                 {
                     var sMensajes = respuestautorizacion.Comprobantes[0].Mensajes.Aggregate("",
-                        (current, mensaje) => current + (mensaje.Tipo + ": " + mensaje.mensajes + ", " +
+                        (current, mensaje) => current + (mensaje.Tipo + ": " + mensaje.mensaje + ", " +
                                                          mensaje.InformacionAdicional + "\n"));
                     sMensajes = sMensajes.Replace('\'', ' ');
                     _context.sprActualizaNoAutorizadoFacturaPolizasSri("POR", suc, ciFactura, "N", sMensajes);
@@ -469,7 +469,7 @@ namespace EFact.EnvioWS
                 if (respuestautorizacion.Comprobantes[0].Estado == "NO AUTORIZADO")
                 {
                     var sMensajes = respuestautorizacion.Comprobantes[0].Mensajes.Aggregate("",
-                        (current, mensaje) => current + (mensaje.Tipo + ": " + mensaje.mensajes + ", " +
+                        (current, mensaje) => current + (mensaje.Tipo + ": " + mensaje.mensaje + ", " +
                                                          mensaje.InformacionAdicional + "\n"));
                     sMensajes = sMensajes.Replace('\'', ' ');
                     _context.sprActualizaNoAutorizadoNotaCreditoSri("POR", (int?)suc, ciFactura, "N", sMensajes);
@@ -538,7 +538,7 @@ namespace EFact.EnvioWS
                 if (respuestautorizacion.Comprobantes[0].Estado == "NO AUTORIZADO")
                 {
                     var sMensajes = respuestautorizacion.Comprobantes[0].Mensajes.Aggregate("",
-                        (current, mensaje) => current + (mensaje.Tipo + ": " + mensaje.mensajes + ", " +
+                        (current, mensaje) => current + (mensaje.Tipo + ": " + mensaje.mensaje + ", " +
                                                          mensaje.InformacionAdicional + "\n"));
                     sMensajes = sMensajes.Replace('\'', ' ');
                     _context.sprActualizaNoAutorizadoNotaCreditoPolizaSri("POR", suc, ciFactura, "N", sMensajes);
@@ -606,7 +606,7 @@ namespace EFact.EnvioWS
                 if (respuestautorizacion.Comprobantes[0].Estado == "NO AUTORIZADO")
                 {
                     var sMensajes = respuestautorizacion.Comprobantes[0].Mensajes.Aggregate("",
-                        (current, mensaje) => current + (mensaje.Tipo + ": " + mensaje.mensajes + ", " +
+                        (current, mensaje) => current + (mensaje.Tipo + ": " + mensaje.mensaje + ", " +
                                                          mensaje.InformacionAdicional + "\n"));
                     sMensajes = sMensajes.Replace('\'', ' ');
                     _context.sprActualizaNoAutorizadoRetencionSri(idretencion, ciFactura, "N", sMensajes, ambiente.ToString());

@@ -15,7 +15,7 @@ namespace Utilidad.XMLDocumentosElectronicos
     public class MensajeAutorizacion
     {
         public string Identificador { get; set; }
-        public string mensajes { get; set; }
+        public string mensaje { get; set; }
         public string InformacionAdicional { get; set; }
         public string Tipo { get; set; }
     }
