@@ -1,5 +1,5 @@
-// Example: one factura through job 1 (signed with the certificate stored in the database), job 4
-// (SRI reception) and job 5 (authorization, RIDE and mail), against the stand-ins run.sh starts.
+// Example: one factura signed with the certificate stored in the database, sent to the SRI's
+// reception and then authorized (RIDE and mail), against the stand-ins run.sh starts.
 // Usage: mono Example.exe CERTIFICATE.p12 PASSWORD
 using System;
 using System.Configuration;

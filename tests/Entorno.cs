@@ -15,7 +15,7 @@ using Xunit;
 namespace EFact.Tests
 {
     /// <summary>
-    /// The stand-ins the jobs run against (SQL Server on 51433, SRI on 51480 with production left
+    /// The stand-ins the tests run against (SQL Server on 51433, SRI on 51480 with production left
     /// unreachable, aiosmtpd with STARTTLS and a login on 51025), a working folder, a test
     /// certificate and the shared rows.
     /// </summary>
@@ -107,7 +107,7 @@ namespace EFact.Tests
             return d;
         }
 
-        /// <summary>Job 1 as a front end runs it: the generated file of company folder 01 is signed into RutaFirmados\01.</summary>
+        /// <summary>Signing as a front end runs it: the generated file of company folder 01 is signed into RutaFirmados\01.</summary>
         public static string Firmar(Documento d)
         {
             Directory.CreateDirectory(ConfigurationManager.AppSettings["RutaGenerados"]);
