@@ -112,7 +112,6 @@ namespace EFact
             try
             {
                 smtpClient.Send(mailMessage);
-                mailMessage.Dispose();
             }
             catch (Exception)
             {
