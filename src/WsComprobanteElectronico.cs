@@ -40,13 +40,7 @@ namespace EFact
                 Comprobantes = respuesta.SelectNodes("comprobantes/comprobante").Cast<XmlNode>().Select(c => new ComprobanteRecepcion
                 {
                     ClaveAcceso = c.SelectSingleNode("claveAcceso")?.InnerText,
-                    Mensajes = c.SelectNodes("mensajes/mensaje").Cast<XmlNode>().Select(m => new MensajeRecepcion
-                    {
-                        Identificador = m.SelectSingleNode("identificador")?.InnerText,
-                        mensaje = m.SelectSingleNode("mensaje")?.InnerText,
-                        InformacionAdicional = m.SelectSingleNode("informacionAdicional")?.InnerText ?? "",
-                        Tipo = m.SelectSingleNode("tipo")?.InnerText
-                    }).ToList()
+                    Mensajes = Mensajes(c)
                 }).ToList()
             };
         }
@@ -65,13 +59,7 @@ namespace EFact
                     Estado = a.SelectSingleNode("estado")?.InnerText,
                     NumeroAutorizacion = a.SelectSingleNode("numeroAutorizacion")?.InnerText,
                     FechaAutorizacion = DateTime.Parse(a.SelectSingleNode("fechaAutorizacion").InnerText, CultureInfo.InvariantCulture),
-                    Mensajes = a.SelectNodes("mensajes/mensaje").Cast<XmlNode>().Select(m => new MensajeAutorizacion
-                    {
-                        Identificador = m.SelectSingleNode("identificador")?.InnerText,
-                        mensaje = m.SelectSingleNode("mensaje")?.InnerText,
-                        InformacionAdicional = m.SelectSingleNode("informacionAdicional")?.InnerText ?? "",
-                        Tipo = m.SelectSingleNode("tipo")?.InnerText
-                    }).ToList()
+                    Mensajes = Mensajes(a)
                 }).ToList()
             };
             if (autorizaciones.Count > 0)
@@ -80,6 +68,18 @@ namespace EFact
                 resultado.Xml.LoadXml(autorizaciones[0].OuterXml);
             }
             return resultado;
+        }
+
+        /// <summary>The mensajes/mensaje elements of a comprobante or an autorizacion.</summary>
+        private static List<Mensaje> Mensajes(XmlNode nodo)
+        {
+            return nodo.SelectNodes("mensajes/mensaje").Cast<XmlNode>().Select(m => new Mensaje
+            {
+                Identificador = m.SelectSingleNode("identificador")?.InnerText,
+                mensaje = m.SelectSingleNode("mensaje")?.InnerText,
+                InformacionAdicional = m.SelectSingleNode("informacionAdicional")?.InnerText ?? "",
+                Tipo = m.SelectSingleNode("tipo")?.InnerText
+            }).ToList();
         }
 
         private static XmlDocument Llamar(string endpoint, string ns, string operacion, string parametro, string valor)

@@ -6,10 +6,11 @@ namespace EFact.Validacion
     public class ComprobanteRecepcion
     {
         public string ClaveAcceso { get; set; }
-        public List<MensajeRecepcion> Mensajes { get; set; } = new List<MensajeRecepcion>();
+        public List<Mensaje> Mensajes { get; set; } = new List<Mensaje>();
     }
 
-    public class MensajeRecepcion
+    /// <summary>A message the SRI gives a comprobante, in the reception and the authorization answers alike.</summary>
+    public class Mensaje
     {
         public string Identificador { get; set; }
         public string mensaje { get; set; }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using EFact.Validacion;
 
 namespace Utilidad.XMLDocumentosElectronicos
 {
@@ -9,14 +10,6 @@ namespace Utilidad.XMLDocumentosElectronicos
         public string Estado { get; set; }
         public string NumeroAutorizacion { get; set; }
         public DateTime FechaAutorizacion { get; set; }
-        public List<MensajeAutorizacion> Mensajes { get; set; } = new List<MensajeAutorizacion>();
-    }
-
-    public class MensajeAutorizacion
-    {
-        public string Identificador { get; set; }
-        public string mensaje { get; set; }
-        public string InformacionAdicional { get; set; }
-        public string Tipo { get; set; }
+        public List<Mensaje> Mensajes { get; set; } = new List<Mensaje>();
     }
 }
